@@ -62,7 +62,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		/// <param name="savedInstanceState">Saved instance state.</param>
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
-			View ret = inflater.Inflate (Resource.Layout.ErrorPromptFragment, container, false);
+			View ret = inflater.Inflate (Resource.Layout.ErrorPrompt, container, false);
 			SetupUI (ret);
 
 			Button btnRefresh = ret.FindViewById<Button> (Resource.Id.btnRefresh);
@@ -82,8 +82,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			if (v == null) {
 				return;
 			}
-			TextView promptText = v.FindViewById<TextView> (Resource.Id.txtPrompt);
-			ImageView promptImage = v.FindViewById<ImageView> (Resource.Id.imgPrompt);
+			TextView promptText = v.FindViewById<TextView> (Resource.Id.txtErrorPrompt);
+			ImageView promptImage = v.FindViewById<ImageView> (Resource.Id.imgErrorLogo);
 
 			Button btnRefresh = v.FindViewById<Button> (Resource.Id.btnRefresh);
 			Button btnHome = v.FindViewById<Button> (Resource.Id.btnHome);
@@ -97,10 +97,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			switch (ErrorType) {
 			case ErrorPromptType.NoConnection:
 				btnRefresh.Visibility = ViewStates.Visible;
-				promptImage.SetImageResource (Resource.Drawable.noconnection);
+				promptImage.SetImageResource (Resource.Drawable.no_wifi);
 				break;
 			case ErrorPromptType.SSL:
-				promptImage.SetImageResource (Resource.Drawable.sslerror);
+				promptImage.SetImageResource (Resource.Drawable.ssl_lock_error);
 				// The browser button only appears when a URL was stored, because OpenBrowserClick
 				// parses ErrorUrl directly.
 				if (ErrorUrl != null) {
@@ -111,7 +111,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// button.
 			default:
 				btnHome.Visibility = ViewStates.Visible;
-				promptImage.SetImageResource (Resource.Drawable.unknownerror);
+				promptImage.SetImageResource (Resource.Drawable.red_warning);
 				break;
 			}
 		}
@@ -153,10 +153,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			if (hasConnection) {
 				errType = ErrorPromptType.General;
-				prompt = args.WebView.Resources.GetString (Resource.String.Error_LoadPagePrompt, loadHost);
+				prompt = args.WebView.Resources.GetString (Resource.String.err_prompt_general, loadHost);
 			} else {
 				errType = ErrorPromptType.NoConnection;
-				prompt = args.WebView.Resources.GetString (Resource.String.NoConnection_Prompt);
+				prompt = args.WebView.Resources.GetString (Resource.String.err_prompt_no_conn_or_data);
 			}
 			SetArgumentValues (errType, prompt);
 		}
@@ -171,7 +171,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			if (Uri.TryCreate (sslErrorArgs.SslError.Url, UriKind.Absolute, out uri)) {
 				host = uri.Host;
 			}
-			string prompt = sslErrorArgs.WebView.Resources.GetString (Resource.String.SSLError_Server, host);
+			string prompt = sslErrorArgs.WebView.Resources.GetString (Resource.String.err_prompt_ssl, host);
 			SetArgumentValues (ErrorPromptType.SSL, prompt, sslErrorArgs.SslError.Url);
 		}
 

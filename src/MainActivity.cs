@@ -24,7 +24,7 @@ using System.Threading;
 
 namespace GaldaLin.TouchApp.Viewer.Android
 {
-	[Activity (MainLauncher = false, Icon= "@drawable/icon", LaunchMode = LaunchMode.SingleTask,
+	[Activity (MainLauncher = true, Icon= "@drawable/icon", LaunchMode = LaunchMode.SingleTask,
 			HardwareAccelerated = true, ConfigurationChanges = ConfigChanges.Orientation |
 				ConfigChanges.KeyboardHidden | ConfigChanges.ScreenSize)]
 	public class MainActivity : AppCompatActivity, IConnectivityListener,
@@ -97,14 +97,14 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			showingSplash = true;
 			queHideSplash();
 
-			htmlView = FindViewById<WebView> (Resource.Id.webview);
-			footerView = FindViewById<FooterView> (Resource.Id.footerview);
+			htmlView = FindViewById<WebView> (Resource.Id.htmlView);
+			footerView = FindViewById<FooterView> (Resource.Id.htmlViewFooter);
 			htmlStatus = FindViewById<TextView> (Resource.Id.htmlStatus);
-			loadingSpinner = FindViewById<ProgressBar> (Resource.Id.htmlLoading);
-			webProgress = FindViewById<ProgressBar> (Resource.Id.web_progress);
-			settingsLayout = FindViewById<LinearLayout>(Resource.Id.settings_bar);
+			loadingSpinner = FindViewById<ProgressBar> (Resource.Id.loadingSpinner);
+			webProgress = FindViewById<ProgressBar> (Resource.Id.webProgress);
+			settingsLayout = FindViewById<LinearLayout>(Resource.Id.settingsLayout);
 
-			refreshPullDown = FindViewById<ImageView> (Resource.Id.pullDownImage);
+			refreshPullDown = FindViewById<ImageView> (Resource.Id.imgRefreshPullDown);
 
 			_pullLimit = Resources.DisplayMetrics.HeightPixels * 0.35f;
 			_pullHeaderLimit = Resources.DisplayMetrics.HeightPixels * 0.3f;
@@ -117,7 +117,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			_toolBar = FindViewById<global::Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
 			SetSupportActionBar(_toolBar);
 			SupportActionBar.Title = string.Empty;
-			SupportActionBar.SetIcon(Resource.Drawable.Icon);
+			SupportActionBar.SetIcon(Resource.Drawable.icon);
 
 			_gestureDelegator = new GestureDelegator();
 			_gestureDelegator.ScrollEvent += OnScrollGesture;
@@ -210,10 +210,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
         public override bool OnCreateOptionsMenu(IMenu menu)
         {
-            this.MenuInflater.Inflate(Resource.Menu.main_menu, menu);
-            menuFavorites = menu.FindItem(Resource.Id.mnu_favorites);
+            this.MenuInflater.Inflate(Resource.Menu.main, menu);
+            menuFavorites = menu.FindItem(Resource.Id.menu_favorites);
             //SearchView Code
-            menuSearchWidget = menu.FindItem(Resource.Id.mnu_searchMainMenu);
+            menuSearchWidget = menu.FindItem(Resource.Id.menu_searchWidget);
             searchView = menuSearchWidget.ActionView.JavaCast<global::Android.Support.V7.Widget.SearchView>();
             searchView.QueryHint = "Search Site";
 
@@ -230,17 +230,17 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
         public override bool OnOptionsItemSelected(IMenuItem item)
         {
-            if ((item != null) && (item.ItemId == Resource.Id.mnu_refresh))
+            if ((item != null) && (item.ItemId == Resource.Id.menu_refresh))
             {
                 AppCore.Analytics.SendEvent("Main", "Refresh");
                 ReloadPage();
             }
-            else if ((item != null) && (item.ItemId == Resource.Id.mnu_settings))
+            else if ((item != null) && (item.ItemId == Resource.Id.menu_settings))
             {
                 AppCore.Analytics.SendEvent("Main", "Settings");
                 StartActivity(typeof(SettingsActivity));
             }
-            else if ((item != null) && (item.ItemId == Resource.Id.mnu_favorites))
+            else if ((item != null) && (item.ItemId == Resource.Id.menu_favorites))
             {
                 if (!AppCore.FavoriteDB.IsExists(_pageURL))
                 {
@@ -312,7 +312,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             {
                 _resetFavoriteIcon = false; // set it back to default
                 if (!AppCore.FavoriteDB.IsExists(_pageURL))
-                    menuFavorites.SetIcon(Resource.Drawable.favorites_choice);
+                    menuFavorites.SetIcon(Resource.Drawable.star_white);
             }
 
 			SetupCancelSource ();
@@ -320,7 +320,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			if (!mIsOnline && AppCore.CurrentAppInfo.AppType == 1)
 			{
-				showStatusbar (Resource.String.no_internet);
+				showStatusbar (Resource.String.needNetwork);
 			}
 			else
 			{
@@ -901,7 +901,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			if ((int)global::Android.OS.Build.VERSION.SdkInt < 19)
 				htmlView.Settings.DatabasePath = GetDir ("webdb", 0).AbsolutePath;
 
-			FrameLayout videoLayout = FindViewById<FrameLayout>(Resource.Id.videoLayout);
+			FrameLayout videoLayout = FindViewById<FrameLayout>(Resource.Id.frameMain);
 			chromeClient = new DelegatingWebChromeClient(videoLayout);
 			chromeClient.CustomViewShown += CustomViewShown;
 			chromeClient.CustomViewHidden += CustomViewHidden;
@@ -1035,7 +1035,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			showingSplash = true;
 
-			FrameLayout splashLayout = FindViewById<FrameLayout> (Resource.Id.useImage);
+			FrameLayout splashLayout = FindViewById<FrameLayout> (Resource.Id.splashLayout);
 
 			loadSplash();
 
@@ -1058,8 +1058,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			showingSplash = false;
 
-			LinearLayout contentLayout = FindViewById<LinearLayout> (Resource.Id.content_layout);
-			FrameLayout splashLayout = FindViewById<FrameLayout> (Resource.Id.useImage);
+			LinearLayout contentLayout = FindViewById<LinearLayout> (Resource.Id.linearLayoutMain);
+			FrameLayout splashLayout = FindViewById<FrameLayout> (Resource.Id.splashLayout);
 
 			ImageView splashImage = FindViewById<ImageView> (Resource.Id.imgSplash);
 			splashImage.SetImageDrawable (null);
@@ -1099,12 +1099,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 		public void AddErrorFragment(global::Android.App.Fragment frag)
 		{
-			FragmentManager.BeginTransaction().Add(Resource.Id.error_fragment_container, frag)
+			FragmentManager.BeginTransaction().Add(Resource.Id.errorFragContainer, frag)
 				.SetTransition(FragmentTransit.None).CommitAllowingStateLoss();
 		}
 
 
-		public void AddFragment(global::Android.App.Fragment frag, int container = Resource.Id.fragment_prompt_container)
+		public void AddFragment(global::Android.App.Fragment frag, int container = Resource.Id.fragContainer)
 		{
 			FragmentManager.BeginTransaction()
 				.Add(container, frag)
@@ -1131,12 +1131,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		protected void CustomViewShown(Object client, ViewEventArgs e)
 		{
 			hideSplash();
-			LinearLayout main = FindViewById<LinearLayout>(Resource.Id.content_layout);
+			LinearLayout main = FindViewById<LinearLayout>(Resource.Id.linearLayoutMain);
 			main.Visibility = ViewStates.Gone;
 		}
 		protected void CustomViewHidden(Object client, EventArgs e)
 		{
-			LinearLayout main = FindViewById<LinearLayout>(Resource.Id.content_layout);
+			LinearLayout main = FindViewById<LinearLayout>(Resource.Id.linearLayoutMain);
 			main.Visibility = ViewStates.Visible;
 		}
 
@@ -1373,7 +1373,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		protected void PageNeedsConnection(Object client, WebViewUrlEventArgs args)
 		{
 			TraceLog.Info (TAG, "Page: {0} needs connectivity", args.Url);
-			showStatusbar(Resource.String.no_internet);
+			showStatusbar(Resource.String.needNetwork);
 		}
 
 		public void OnDownloadStart (string url, string userAgent, string contentDisposition, string mimetype, long contentLength)
@@ -1472,11 +1472,11 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			{
 				if (AppCore.FavoriteDB.IsExists(url))
 				{
-					menuFavorites.SetIcon(Resource.Drawable.favorites);
+					menuFavorites.SetIcon(Resource.Drawable.star);
 				}
 				else
 				{
-					menuFavorites.SetIcon(Resource.Drawable.favorites_choice);
+					menuFavorites.SetIcon(Resource.Drawable.star_white);
 				}
 			}
 
@@ -1512,7 +1512,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 				string text = string.Format("{0} added to favorites.", _pageTitle);
 
-				menuFavorites.SetIcon(Resource.Drawable.favorites);
+				menuFavorites.SetIcon(Resource.Drawable.star);
 
 				Toast toast = Toast.MakeText(this, text, ToastLength.Short);
 				toast.SetGravity(GravityFlags.Right | GravityFlags.Top, 0, _toolBar.Height);//Place it under our fav button.

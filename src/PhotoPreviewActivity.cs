@@ -45,7 +45,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		private Java.IO.File file;
 		private ImageView Thumbnail {
 			get {
-				return FindViewById<ImageView> (Resource.Id.imgThumbnail);
+				return FindViewById<ImageView> (Resource.Id.img_thumbnail);
 			}
 		}
 		private bool IsimageLoaded = false;
@@ -64,19 +64,19 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			StrictMode.SetVmPolicy (new StrictMode.VmPolicy.Builder ().Build ());
 			base.OnCreate (savedInstanceState);
-			SetContentView (Resource.Layout.CPhotoPreview);
+			SetContentView (Resource.Layout.PhotoPreview);
 
 			Thumbnail.Visibility = ViewStates.Gone;
 
-			btnCam = FindViewById<Button> (Resource.Id.btnCam);
-			btnGal = FindViewById<Button> (Resource.Id.btnGal);
-			_toolBar = FindViewById<global::Android.Support.V7.Widget.Toolbar> (Resource.Id.toolBar);
+			btnCam = FindViewById<Button> (Resource.Id.btn_cam);
+			btnGal = FindViewById<Button> (Resource.Id.btn_gal);
+			_toolBar = FindViewById<global::Android.Support.V7.Widget.Toolbar> (Resource.Id.toolbar);
 			SetSupportActionBar (_toolBar);
 
 			SupportActionBar.SetDisplayHomeAsUpEnabled (true);
 			SupportActionBar.Title = "";
 
-			var btnSend = FindViewById<Button> (Resource.Id.menu_send);
+			var btnSend = FindViewById<Button> (Resource.Id.sendimg);
 
 			btnCam.Click += OpenCamera;
 			btnGal.Click += OpenGallery;
@@ -85,12 +85,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// since InitializeViewText returns early.
 			IncomingUrl = Intent.GetStringExtra ("url");
 			InitializeViewText (IncomingUrl);
-			FindViewById<TextView> (Resource.Id.lblTitle).Text = Prompt;
+			FindViewById<TextView> (Resource.Id.lbl_prompt).Text = Prompt;
 		}
 
 		public override bool OnCreateOptionsMenu (global::Android.Views.IMenu menu)
 		{
-			MenuInflater.Inflate (Resource.Menu.Photo, menu);
+			MenuInflater.Inflate (Resource.Menu.camera, menu);
 			return base.OnCreateOptionsMenu (menu);
 		}
 
@@ -98,9 +98,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			// Send and share need a picked or captured image; without one only a toast is shown.
 			if (IsimageLoaded) {
-				if (item != null && item.ItemId == Resource.Id.menu_send)
+				if (item != null && item.ItemId == Resource.Id.sendimg)
 					SendThis (null, null);
-				else if (item != null && item.ItemId == Resource.Id.menu_share)
+				else if (item != null && item.ItemId == Resource.Id.shareimg)
 					ShareThis (null, null);
 			} else {
 				 Toast t = Toast.MakeText (this, "Please select an image", ToastLength.Short);
@@ -150,7 +150,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// An empty saved string is treated as no image so Parse is never given it.
 			if (savedInstanceState.ContainsKey (BUNDLESTATE_CAPTUREDURI) && !String.IsNullOrEmpty(savedInstanceState.GetString (BUNDLESTATE_CAPTUREDURI))) {
 				CapturedImageURI = global::Android.Net.Uri.Parse (savedInstanceState.GetString (BUNDLESTATE_CAPTUREDURI));
-				FindViewById (Resource.Id.emptyContainer).Visibility = ViewStates.Gone;
+				FindViewById (Resource.Id.emptyView).Visibility = ViewStates.Gone;
 				Thumbnail.Visibility = ViewStates.Visible;
 				IsimageLoaded = true;
 				await LoadImageAsync (CapturedImageURI);
@@ -198,7 +198,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			if (loadImage) {
 				Thumbnail.Visibility = ViewStates.Visible;
 				IsimageLoaded = true;
-				FindViewById (Resource.Id.emptyContainer).Visibility = ViewStates.Gone;
+				FindViewById (Resource.Id.emptyView).Visibility = ViewStates.Gone;
 				await LoadImageAsync (CapturedImageURI);
 			}
 		}

@@ -27,7 +27,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
         {
             base.OnCreate(savedInstanceState);
 
-            SetContentView(Resource.Layout.SearchResultActivity);
+            SetContentView(Resource.Layout.SearchResultPageLayout);
             
             var searchQuery = this.Intent.GetStringExtra("searchTerm");
 
@@ -50,7 +50,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
                 TraceLog.Verbose("SearchActivity", "starting to setup webview with url " + webUrl);
 
-                htmlView = FindViewById<WebView>(Resource.Id.SearchWebView);
+                htmlView = FindViewById<WebView>(Resource.Id.webView);
                 htmlView.SetWebViewClient(new SearchWebClient(this));
                 htmlView.LoadUrl(webUrl);
                 htmlView.Settings.JavaScriptEnabled = true;
