@@ -180,6 +180,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			}
 
 			connReceiver = new ConnectivityReceiver(mIsOnline, this, webViewClient, footerWebViewClient);
+			connReceiver.RegisterSelf(this);
 
 			//Check if we have an intent that has a push url in it
 			//if so, load it instead
