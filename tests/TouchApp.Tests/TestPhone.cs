@@ -1,0 +1,90 @@
+// Test helpers: the stand-in back end started once in-process on a free port, and a stand-in phone booted on a
+// fresh data folder whose saved app info (files/appinfo.xml) is the back end's, pointed at that port.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using GaldaLin.TouchApp.Viewer.Android;
+using StandIn.Device;
+
+namespace TouchApp.Tests
+{
+	public static class TestPhone
+	{
+		static readonly Lazy<int> port = new Lazy<int> (() => {
+			int p = FreePortPair ();
+			Task.Run (() => StandInServer.StartAsync (p)).GetAwaiter ().GetResult ();
+			return p;
+		});
+
+		public static int Port => port.Value;
+		public static string Site => $"http://127.0.0.1:{Port}/site/";
+		public static string Api => $"http://127.0.0.1:{Port}/api/";
+
+		static int FreePortPair ()
+		{
+			for (int i = 0; i < 50; i++) {
+				var l = new TcpListener (IPAddress.Loopback, 0);
+				l.Start ();
+				int p = ((IPEndPoint)l.LocalEndpoint).Port;
+				l.Stop ();
+				try {
+					var next = new TcpListener (IPAddress.Loopback, p + 1);
+					next.Start ();
+					next.Stop ();
+					return p;
+				} catch (SocketException) {
+				}
+			}
+			throw new InvalidOperationException ("no free port pair");
+		}
+
+		public static string NewDataDir () => Directory.CreateTempSubdirectory ("touchapp-phone-").FullName;
+
+		/// The back end's app info for appId, changed by edit, saved as the phone's files/appinfo.xml.
+		public static AppInfo SaveAppInfo (string dataDir, int appId = 1, Action<AppInfo> edit = null)
+		{
+			string xml = Task.Run (() => new HttpClient ().GetStringAsync ($"{Api}apps/{appId}/appinfo")).Result;
+			var serializer = new XmlSerializer (typeof (AppInfo));
+			var info = (AppInfo)serializer.Deserialize (new StringReader (xml));
+			edit?.Invoke (info);
+			Directory.CreateDirectory (Path.Combine (dataDir, "files"));
+			using (var file = File.Create (Path.Combine (dataDir, "files", "appinfo.xml")))
+				serializer.Serialize (file, info);
+			return info;
+		}
+
+		/// A phone on dataDir (a new one when null) with app appId's info saved, started: the app is on show.
+		public static Phone Start (int appId = 1, Action<AppInfo> edit = null, string dataDir = null)
+		{
+			var phone = Boot (appId, edit, dataDir);
+			phone.Start ();
+			return phone;
+		}
+
+		public static Phone Boot (int appId = 1, Action<AppInfo> edit = null, string dataDir = null)
+		{
+			dataDir = dataDir ?? NewDataDir ();
+			if (appId != 0)
+				SaveAppInfo (dataDir, appId, edit);
+			ResetAnalytics ();
+			return new Phone (dataDir, output: line => { });
+		}
+
+		/// DroidAnalytics keeps its trackers and "id resolved" flag in statics: a new phone in this process starts them anew.
+		public static void ResetAnalytics ()
+		{
+			foreach (var name in new [] { "_setTrackerId", "_gaTracker", "_ANgaTracker" }) {
+				var field = typeof (DroidAnalytics).GetField (name, BindingFlags.Static | BindingFlags.NonPublic);
+				field.SetValue (null, field.FieldType == typeof (bool) ? (object)false : null);
+			}
+		}
+
+		public static bool Has (this System.Collections.Generic.IEnumerable<string> lines, string part) => lines.Any (l => l.Contains (part));
+	}
+}
