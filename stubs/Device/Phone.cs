@@ -84,7 +84,7 @@ namespace StandIn.Device
 				PageView (Need (arg, "tap URL")).TapLink (arg);
 				break;
 			case "search":
-				Search (Need (rest, "search TEXT"));
+				Search (rest);
 				break;
 			case "back":
 				Platform.Back ();
