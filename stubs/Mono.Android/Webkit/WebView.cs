@@ -158,6 +158,10 @@ namespace Android.Webkit
 			if (gen != generation)
 				return;
 			if (intercepted != null) {
+				// Even an answer at hand comes back in a later turn of the looper, as a real web view's does.
+				await Task.Yield ();
+				if (gen != generation)
+					return;
 				string text = "";
 				if (intercepted.Data != null)
 					using (var reader = new StreamReader (intercepted.Data, GetEncoding (intercepted.Encoding)))
