@@ -285,7 +285,8 @@ namespace Android.App
 		{
 			long id = nextId++;
 			var url = request.Uri.ToString();
-			Platform.Show("download: started " + url);
+			var agent = request.Headers.FirstOrDefault(h => h.Key == "User-Agent").Value;
+			Platform.Show("download: started " + url + (agent == null ? "" : $" user-agent=\"{agent}\""));
 			if (!Platform.NetworkOn) {
 				Platform.Show($"download: failed {url}: no network");
 				return id;
