@@ -15,10 +15,11 @@ namespace TouchApp.Tests
 		public void StartShowsHomePageFooterAndToolbar ()
 		{
 			var phone = TestPhone.Boot ();
-			var shown = phone.Start ();
-			Assert.True (shown.Has ("log: V/MainActivity Loading splash"));
+			phone.Start ();
 			var page = (WebView)phone.View ("htmlView");
-			Assert.Equal ("Home", page.Title);
+			Assert.True (Platform.PumpUntil (() => page.Title == "Home" && Platform.Shown.Has ("page: htmlViewFooter loaded")));
+			var shown = Platform.Shown;
+			Assert.True (shown.Has ("log: V/MainActivity Loading splash"));
 			Assert.Equal (ViewStates.Gone, phone.View ("splashLayout").Visibility);
 			Assert.True (shown.Has ($"page: htmlViewFooter loaded {TestPhone.Site}footer.html"));
 			var menu = phone.Top.OptionsMenu;
@@ -63,8 +64,7 @@ namespace TouchApp.Tests
 			intent.PutExtra ("url", TestPhone.Site + "page2.html");
 			phone.Top.Intent = intent;
 			Platform.Recreate ();
-			Platform.Pump ();
-			Assert.Equal ("Second Page", ((WebView)phone.View ("htmlView")).Title);
+			Assert.True (Platform.PumpUntil (() => ((WebView)phone.View ("htmlView")).Title == "Second Page"));
 		}
 
 		[Fact]

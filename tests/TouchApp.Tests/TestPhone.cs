@@ -64,6 +64,9 @@ namespace TouchApp.Tests
 		{
 			var phone = Boot (appId, edit, dataDir);
 			phone.Start ();
+			// The start's app info check is the app's own HTTP call, which the pump does not wait for.
+			Android.Runtime.Platform.PumpUntil (() => Android.Runtime.Platform.Shown.Has ("page: htmlView "));
+			Android.Runtime.Platform.Pump ();
 			return phone;
 		}
 
