@@ -32,7 +32,6 @@ namespace Android.Widget
 		public TextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
 		public virtual string Text { get => text; set => text = value ?? ""; }
-		public string Hint { get; set; }
 		public void SetText(int resid) => Text = Resources.GetString(resid);
 		internal override int WrapHeight => 96;
 		internal override int WrapWidth => Math.Min(1080, 32 + 16 * Text.Length);
@@ -40,7 +39,6 @@ namespace Android.Widget
 		{
 			base.ApplyAttributes(attr);
 			if (attr("text") is string t) Text = LayoutInflater.Text(t);
-			if (attr("hint") is string h) Hint = LayoutInflater.Text(h);
 		}
 		public override string Describe() => base.Describe() + $" \"{Text}\"";
 	}
@@ -49,12 +47,6 @@ namespace Android.Widget
 	{
 		public Button(Context context) : base(context) { }
 		public Button(Context context, IAttributeSet attrs) : base(context, attrs) { }
-	}
-
-	public class EditText : TextView
-	{
-		public EditText(Context context) : base(context) { }
-		public EditText(Context context, IAttributeSet attrs) : base(context, attrs) { }
 	}
 
 	public class CompoundButton : Button
@@ -189,12 +181,6 @@ namespace Android.Widget
 	{
 		public RelativeLayout(Context context) : base(context) { }
 		public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-	}
-
-	public class ScrollView : FrameLayout
-	{
-		public ScrollView(Context context) : base(context) { }
-		public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 	}
 
 	public interface IListAdapter : IJavaObject
