@@ -9,8 +9,18 @@ namespace GaldaLin.TouchApp.Viewer.Android
 	{
 		private const string TAG = "AppInfoCache";
 
+		// The fetch under way: callers that ask meanwhile share it, and get its answer in the order they asked.
+		private static Task<AppInfo> _pending;
+
 		// The back end's current AppInfo for this app; null when it can't be had.
-		public static async Task<AppInfo> GetAppInfoAsync ()
+		public static Task<AppInfo> GetAppInfoAsync ()
+		{
+			if (_pending == null || _pending.IsCompleted)
+				_pending = FetchAppInfoAsync ();
+			return _pending;
+		}
+
+		private static async Task<AppInfo> FetchAppInfoAsync ()
 		{
 			AppInfo current = AppCore.CurrentAppInfo;
 			if (current == null) {

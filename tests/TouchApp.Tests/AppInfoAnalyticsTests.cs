@@ -26,13 +26,11 @@ namespace TouchApp.Tests
 			string data = TestPhone.NewDataDir ();
 			TestPhone.SaveAppInfo (data, 1, info => info.WebVersion = "0");
 			var shown = TestPhone.Boot (0, null, data).Start ();
-			Assert.True (shown.Has ("Webs Webversion: 1"));
+			Assert.True (Platform.PumpUntil (() => Platform.Shown.Has ("Current WebVersion: 0  Webs Webversion: 1")));
+			Platform.Pump ();
 			Assert.Equal ("1", AppCore.CurrentAppInfo.WebVersion);
-			// OnStart's refresh may make the back end's info current before OnCreate compares: then nothing is saved.
-			if (shown.Has ("Current WebVersion: 0")) {
-				TestPhone.Boot (0, null, data);
-				Assert.Equal ("1", AppCore.CurrentAppInfo.WebVersion);
-			}
+			TestPhone.Boot (0, null, data);
+			Assert.Equal ("1", AppCore.CurrentAppInfo.WebVersion);
 		}
 
 		[Fact]
