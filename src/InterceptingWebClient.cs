@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Threading;
+using Android.Net.Http;
 using Android.Webkit;
 
 namespace GaldaLin.TouchApp.Viewer.Android
@@ -54,6 +55,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// A failed load leaves nothing worth caching.
 			Interlocked.Exchange (ref cacheRequests, new ConcurrentBag<BaseCacheRequest> ());
 			base.OnReceivedError (view, errorCode, description, failingUrl);
+		}
+
+		public override void OnReceivedSslError (WebView view, SslErrorHandler handler, SslError error)
+		{
+			Interlocked.Exchange (ref cacheRequests, new ConcurrentBag<BaseCacheRequest> ());
+			base.OnReceivedSslError (view, handler, error);
 		}
 	}
 }
