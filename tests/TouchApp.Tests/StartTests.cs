@@ -32,6 +32,8 @@ namespace TouchApp.Tests
 			phone.Run ("back");
 			Assert.Equal ("Home", page.Title);
 
+			phone.Run ("wait 3500");
+			Assert.Equal (ViewStates.Gone, phone.View ("settingsLayout").Visibility);
 			phone.Run ("swipe 100 900");
 			Assert.Equal (ViewStates.Visible, phone.View ("settingsLayout").Visibility);
 			phone.Run ("wait 3500");
