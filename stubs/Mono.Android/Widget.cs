@@ -134,12 +134,6 @@ namespace Android.Widget
 		public override string Describe() => base.Describe() + " image=" + ImageDescription;
 	}
 
-	public class ImageButton : ImageView
-	{
-		public ImageButton(Context context) : base(context) { }
-		public ImageButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
-	}
-
 	public class ProgressBar : View
 	{
 		int progress;
