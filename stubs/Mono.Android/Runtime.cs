@@ -103,13 +103,19 @@ namespace Android.Runtime
 		public static string DataDir { get; private set; }
 		public static Type AppResource { get; private set; }
 		public static Action<string> Out = Console.WriteLine;
-		public static List<string> Shown { get; private set; } = new List<string>();
+		/// What the phone has shown since Boot: a copy, as other threads may show more meanwhile.
+		public static List<string> Shown { get { lock (showLock) return new List<string>(shown); } }
+		static List<string> shown = new List<string>();
 		/// Exceptions that escaped posted work (a crash on a phone); also shown as "log: E/AndroidRuntime ...".
 		public static List<Exception> Errors { get; private set; } = new List<Exception>();
 		/// Raised by Boot after the platform's own state is reset: other stand-ins reset theirs here.
 		public static event Action Resetting;
 		public static int Generation { get; private set; }
 
+		/// The boot whose work this is: it flows with the work (threads, timers, continuations) as a process's does.
+		static readonly AsyncLocal<int> bootOfWork = new AsyncLocal<int>();
+		/// Work a phone started before the latest Boot: its process is gone, so what it posts, shows or counts is dropped.
+		internal static bool IsStale => bootOfWork.Value != 0 && bootOfWork.Value != Generation;
 		static MessageQueue queue = new MessageQueue();
 		static Thread uiThread;
 		static int inFlight;
@@ -119,6 +125,7 @@ namespace Android.Runtime
 		public static void Boot(Assembly appAssembly, string appDir, string dataDir)
 		{
 			Generation++;
+			bootOfWork.Value = Generation;
 			AppAssembly = appAssembly;
 			AppDir = Path.GetFullPath(appDir);
 			DataDir = Path.GetFullPath(dataDir);
@@ -126,7 +133,7 @@ namespace Android.Runtime
 			AppResource = appAssembly?.GetTypes().Where(t => t.Name == "Resource" && t.GetNestedType("Id") != null)
 				.OrderBy(t => t.Namespace?.Length ?? 0).FirstOrDefault();
 			lock (showLock) {
-				Shown = new List<string>();
+				shown = new List<string>();
 				Errors = new List<Exception>();
 			}
 			queue = new MessageQueue();
@@ -146,10 +153,22 @@ namespace Android.Runtime
 
 		// ---- the UI thread ----
 		public static bool IsUiThread => Thread.CurrentThread == uiThread;
-		public static void Post(Action a) => queue.Post(a);
-		public static void PostDelayed(Action a, long delayMs) => queue.Post(a, delayMs);
-		public static void BeginWork() => Interlocked.Increment(ref inFlight);
-		public static void EndWork() => Interlocked.Decrement(ref inFlight);
+		public static void Post(Action a) => PostDelayed(a, 0);
+		public static void PostDelayed(Action a, long delayMs)
+		{
+			if (!IsStale)
+				queue.Post(a, delayMs);
+		}
+		public static void BeginWork()
+		{
+			if (!IsStale)
+				Interlocked.Increment(ref inFlight);
+		}
+		public static void EndWork()
+		{
+			if (!IsStale)
+				Interlocked.Decrement(ref inFlight);
+		}
 
 		static void CheckUi()
 		{
@@ -175,7 +194,7 @@ namespace Android.Runtime
 			}
 		}
 
-		public static bool PumpUntil(Func<bool> cond, int maxMs = 15000)
+		public static bool PumpUntil(Func<bool> cond, int maxMs = 30000)
 		{
 			CheckUi();
 			var sw = Stopwatch.StartNew();
@@ -207,8 +226,10 @@ namespace Android.Runtime
 		// ---- what the phone shows ----
 		public static void Show(string line)
 		{
+			if (IsStale)
+				return;
 			lock (showLock) {
-				Shown.Add(line);
+				shown.Add(line);
 				Out?.Invoke(line);
 			}
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Android.Gms.Analytics;
 using Android.Runtime;
@@ -27,7 +28,9 @@ namespace TouchApp.Tests
 			TestPhone.SaveAppInfo (data, 1, info => info.WebVersion = "0");
 			var shown = TestPhone.Boot (0, null, data).Start ();
 			Assert.True (Platform.PumpUntil (() => Platform.Shown.Has ("Current WebVersion: 0  Webs Webversion: 1")));
-			Platform.Pump ();
+			// The save follows a fetch of its own (the app's call, not platform work).
+			string saved = Path.Combine (data, "files", "appinfo.xml");
+			Assert.True (Platform.PumpUntil (() => File.ReadAllText (saved).Contains ("<WebVersion>1</WebVersion>")));
 			Assert.Equal ("1", AppCore.CurrentAppInfo.WebVersion);
 			TestPhone.Boot (0, null, data);
 			Assert.Equal ("1", AppCore.CurrentAppInfo.WebVersion);
@@ -44,7 +47,7 @@ namespace TouchApp.Tests
 
 			phone.Run ("network on");
 			phone.Run ("recreate");
-			Assert.IsType<DisabledAppActivity> (phone.Top);
+			Assert.True (Platform.PumpUntil (() => phone.Top is DisabledAppActivity));
 			Assert.Equal ("This app is currently disabled. Please check back later.", ((TextView)phone.View ("txtMessage")).Text);
 			Assert.DoesNotContain (Platform.Activities, a => a is MainActivity && !a.IsFinishing);
 		}

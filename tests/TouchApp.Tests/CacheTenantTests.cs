@@ -69,7 +69,9 @@ namespace TouchApp.Tests
 			var phone = TestPhone.Start (2, null, data);
 			Assert.Equal (TestPhone.Site + "tenant1.html", Page (phone).Url);
 			phone.Run ("menu menu_settings");
-			Assert.Equal (2, ((ListView)phone.View ("lstTenant")).Adapter.Count);
+			// The list comes from the back end (the app's own call).
+			var tenantList = (ListView)phone.View ("lstTenant");
+			Assert.True (Platform.PumpUntil (() => tenantList.Adapter?.Count == 2));
 			var shown = phone.Run ("item lstTenant 1");
 			Assert.Contains (GoogleAnalytics.Hits, h => h.Key == "UA-0000001-2" && h.Value.TryGetValue ("&cd1", out var t) && t == "2");
 			Assert.IsType<MainActivity> (phone.Top);

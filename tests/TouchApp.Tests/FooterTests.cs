@@ -21,14 +21,13 @@ namespace TouchApp.Tests
 		[Fact]
 		public void FooterLoadsGetsTheCounterAndOpensItsLinks ()
 		{
-			var phone = TestPhone.Boot ();
-			var shown = phone.Start ();
+			var phone = TestPhone.Start ();
 			var footer = (WebView)phone.View ("htmlViewFooter");
+			// pushlog.json: messages 1 and 5 days old are within 30 days, the 45 days old one is not.
+			Assert.True (Platform.PumpUntil (() => Platform.Shown.Has ("js: htmlViewFooter showCounter('2')") && Platform.Shown.Has (" tags app_1")));
+			Assert.Contains (NotificationHub.Registrations, r => r.Tags.Contains ("app_1"));
 			Assert.Equal (TestPhone.Site + "footer.html", footer.Url);
 			Assert.Equal (ViewStates.Visible, footer.Visibility);
-			// pushlog.json: messages 1 and 5 days old are within 30 days, the 45 days old one is not.
-			Assert.True (shown.Has ("js: htmlViewFooter showCounter('2')"));
-			Assert.Contains (NotificationHub.Registrations, r => r.Tags.Contains ("app_1"));
 
 			footer.TapLink (TestPhone.Site + "page2.html");
 			Platform.Pump ();

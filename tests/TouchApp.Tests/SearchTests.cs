@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Android.Gms.Analytics;
 using Android.Runtime;
@@ -23,6 +24,9 @@ namespace TouchApp.Tests
 			var searchView = (SearchView)item.ActionView;
 			Assert.True (item.IsVisible);
 			Assert.Equal (ViewStates.Visible, searchView.Visibility);
+			// The search view takes queries once the back end has said search is on (the app's own call).
+			var submit = typeof (SearchView).GetField ("QueryTextSubmit", BindingFlags.Instance | BindingFlags.NonPublic);
+			Assert.True (Platform.PumpUntil (() => submit.GetValue (searchView) != null));
 
 			phone.Run ("search Second");
 			Assert.Contains (GoogleAnalytics.Hits, h => h.Value.TryGetValue ("&ea", out var a) && a == "Search App");
@@ -30,7 +34,7 @@ namespace TouchApp.Tests
 			var results = Assert.IsType<SearchResultActivity> (phone.Top);
 			Assert.Equal ("Second", results.Intent.GetStringExtra ("searchTerm"));
 			var list = (WebView)phone.View ("webView");
-			Assert.Equal (TestPhone.Site + "search?q=Second", list.Url);
+			Assert.True (Platform.PumpUntil (() => list.Url == TestPhone.Site + "search?q=Second"));
 			Assert.Contains (TestPhone.Site + "page2.html", list.Links);
 			Assert.DoesNotContain (TestPhone.Site + "notitle.html", list.Links);
 
@@ -52,7 +56,7 @@ namespace TouchApp.Tests
 			Assert.Equal (TestPhone.Site + "search?q=photos%20%26%20caf%C3%A9%3F", await ANApi.FetchSearchUrlAsync (1, "photos & café?"));
 
 			var phone = TestPhone.Start (2);
-			Assert.False (SearchItem (phone).IsVisible);
+			Assert.True (Platform.PumpUntil (() => !SearchItem (phone).IsVisible));
 			Assert.Equal (ViewStates.Gone, SearchItem (phone).ActionView.Visibility);
 		}
 	}

@@ -32,12 +32,12 @@ namespace TouchApp.Tests
 			phone.Run ("back");
 			Assert.Equal ("Home", page.Title);
 
-			phone.Run ("wait 3500");
-			Assert.Equal (ViewStates.Gone, phone.View ("settingsLayout").Visibility);
+			// The toolbar hides itself 3 s after it shows (a timer, not platform work).
+			var toolbar = phone.View ("settingsLayout");
+			Assert.True (Platform.PumpUntil (() => toolbar.Visibility == ViewStates.Gone));
 			phone.Run ("swipe 100 900");
-			Assert.Equal (ViewStates.Visible, phone.View ("settingsLayout").Visibility);
-			phone.Run ("wait 3500");
-			Assert.Equal (ViewStates.Gone, phone.View ("settingsLayout").Visibility);
+			Assert.Equal (ViewStates.Visible, toolbar.Visibility);
+			Assert.True (Platform.PumpUntil (() => toolbar.Visibility == ViewStates.Gone));
 		}
 
 		[Fact]

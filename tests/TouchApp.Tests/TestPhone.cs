@@ -1,6 +1,7 @@
 // Test helpers: the stand-in back end started once in-process on a free port, and a stand-in phone booted on a
 // fresh data folder whose saved app info (files/appinfo.xml) is the back end's, pointed at that port.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -75,18 +76,23 @@ namespace TouchApp.Tests
 			dataDir = dataDir ?? NewDataDir ();
 			if (appId != 0)
 				SaveAppInfo (dataDir, appId, edit);
-			ResetAnalytics ();
+			ResetAppStatics ();
 			return new Phone (dataDir, output: line => { });
 		}
 
-		/// DroidAnalytics keeps its trackers and "id resolved" flag in statics: a new phone in this process starts them anew.
-		public static void ResetAnalytics ()
+		/// The app's statics outlive a phone in this process; a new phone starts them as a new process does: DroidAnalytics'
+		/// trackers and "id resolved" flag, AppInfoCache's fetch under way (its continuation waits on the old phone's dead UI
+		/// queue) and SearchResultActivity's result callbacks (the old phone's MainActivity).
+		static void ResetAppStatics ()
 		{
-			foreach (var name in new [] { "_setTrackerId", "_gaTracker", "_ANgaTracker" }) {
-				var field = typeof (DroidAnalytics).GetField (name, BindingFlags.Static | BindingFlags.NonPublic);
-				field.SetValue (null, field.FieldType == typeof (bool) ? (object)false : null);
-			}
+			Reset (typeof (DroidAnalytics), "_setTrackerId", false);
+			Reset (typeof (DroidAnalytics), "_gaTracker", null);
+			Reset (typeof (DroidAnalytics), "_ANgaTracker", null);
+			Reset (typeof (AppInfoCache), "_pending", null);
+			Reset (typeof (SearchResultActivity), "_resultClickCallbackList", new List<Action<string>> ());
 		}
+
+		static void Reset (Type type, string field, object value) => type.GetField (field, BindingFlags.Static | BindingFlags.NonPublic).SetValue (null, value);
 
 		public static bool Has (this System.Collections.Generic.IEnumerable<string> lines, string part) => lines.Any (l => l.Contains (part));
 	}

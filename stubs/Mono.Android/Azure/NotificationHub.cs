@@ -23,6 +23,8 @@ namespace WindowsAzure.Messaging
 		public Registration Register (string pnsHandle, params string[] tags)
 		{
 			var registration = new Registration (Path + "/" + pnsHandle, pnsHandle, tags ?? new string[0]);
+			if (Platform.IsStale)
+				return registration;
 			lock (Registrations)
 				Registrations.Add (registration);
 			Platform.Show ($"push: registered {pnsHandle} with hub {Path} tags {string.Join (",", registration.Tags)}");

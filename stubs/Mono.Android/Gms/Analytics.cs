@@ -28,6 +28,8 @@ namespace Android.Gms.Analytics
 
 		internal static void Record (string trackerId, IDictionary<string, string> hit)
 		{
+			if (Platform.IsStale)
+				return;
 			lock (Hits)
 				Hits.Add (new KeyValuePair<string, IDictionary<string, string>> (trackerId, hit));
 			Platform.Show ($"analytics: {trackerId} " + string.Join (" ", hit.Select (kv => kv.Key.TrimStart ('&') + "=" + kv.Value)));
