@@ -26,7 +26,7 @@ namespace TouchApp.Tests
 			Assert.Equal (ViewStates.Visible, searchView.Visibility);
 			// The search view takes queries once the back end has said search is on (the app's own call).
 			var submit = typeof (SearchView).GetField ("QueryTextSubmit", BindingFlags.Instance | BindingFlags.NonPublic);
-			Assert.True (Platform.PumpUntil (() => submit.GetValue (searchView) != null));
+			Assert.True (Platform.PumpUntil (() => submit.GetValue (searchView) != null), string.Join ("\n", Platform.Shown));
 
 			phone.Run ("search Second");
 			Assert.Contains (GoogleAnalytics.Hits, h => h.Value.TryGetValue ("&ea", out var a) && a == "Search App");
