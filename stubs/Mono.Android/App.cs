@@ -518,9 +518,10 @@ namespace Android.Runtime
 			a.state = Activity.State.Resumed;
 			a.DoResume();
 			a.EachFragment(f => f.OnResume());
+			// As on a phone, the options menu exists before any other work runs (a page's load finishing, say).
 			if (!a.menuRequested) {
 				a.menuRequested = true;
-				Post(() => CreateMenu(a));
+				CreateMenu(a);
 			}
 		}
 

@@ -61,6 +61,7 @@ namespace TouchApp.Tests
 		}
 
 		/// A phone on dataDir (a new one when null) with app appId's info saved, started: the app is on show.
+		/// A crash during the start fails the test there, with the exception.
 		public static Phone Start (int appId = 1, Action<AppInfo> edit = null, string dataDir = null)
 		{
 			var phone = Boot (appId, edit, dataDir);
@@ -68,6 +69,9 @@ namespace TouchApp.Tests
 			// The start's app info check is the app's own HTTP call, which the pump does not wait for.
 			Android.Runtime.Platform.PumpUntil (() => Android.Runtime.Platform.Shown.Has ("page: htmlView "));
 			Android.Runtime.Platform.Pump ();
+			var crash = Android.Runtime.Platform.Errors.FirstOrDefault ();
+			if (crash != null)
+				throw new Xunit.Sdk.XunitException ("the phone crashed during its start: " + crash);
 			return phone;
 		}
 
