@@ -56,7 +56,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// With density 2.0, a 200px footer is 100dp, above the 80dp limit, so it is hidden.
 			if (heightInDp > Footer_Too_High_DP) {
 				TraceLog.Warn (TAG, "Hiding footer, its requested size is too large");
-				SetMeasuredDimension (25, 0);
+				SetMeasuredDimension (width, 0);
 			} else {
 				base.OnMeasure (widthMeasureSpec, heightMeasureSpec);
 			}

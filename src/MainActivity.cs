@@ -1556,7 +1556,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
             }
             catch (Exception ex)
             { 
-            
+                TraceLog.Unexpected(TAG, ex, "setSearchViewProperties");
+                menuSearchWidget?.SetVisible(false);
             }
         }
 

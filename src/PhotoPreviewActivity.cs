@@ -102,7 +102,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 					SendThis (null, null);
 				else if (item != null && item.ItemId == Resource.Id.shareimg)
 					ShareThis (null, null);
-			} else {
+			} else if (item != null && (item.ItemId == Resource.Id.sendimg || item.ItemId == Resource.Id.shareimg)) {
 				 Toast t = Toast.MakeText (this, "Please select an image", ToastLength.Short);
                      t.Show ();
 			}

@@ -65,7 +65,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
             catch (Exception ex)
             { 
-            
+                TraceLog.Unexpected("SearchActivity", ex, "getSearchResults");
+                Toast.MakeText(this, "Unable to get search results.", ToastLength.Short).Show();
             }
         }
 

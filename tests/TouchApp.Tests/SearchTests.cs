@@ -45,6 +45,13 @@ namespace TouchApp.Tests
 
 			Assert.False (phone.Run ("search").Has ("activity: start"));
 			Assert.IsType<MainActivity> (phone.Top);
+
+			// The back end out of reach (once the main view's own app info refresh is done): the results screen says so.
+			Assert.True (Platform.PumpUntil (() => Platform.Shown.Count (l => l.Contains ("App info updated")) == 2));
+			ANApi.BaseUrl = "http://127.0.0.1:9/api/";
+			phone.Run ("search Second");
+			Assert.True (Platform.PumpUntil (() => Platform.Shown.Has ("toast: Unable to get search results.")), string.Join ("\n", Platform.Shown));
+			Assert.True (Platform.Shown.Has ("E/SearchActivity Unexpected HttpRequestException in getSearchResults"));
 		}
 
 		[Fact]
