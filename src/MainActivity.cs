@@ -526,7 +526,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
-            var perms = grantResults.Cast<Permission>();
             if (requestCode == PERMISSION_REQUESTCODE_SMS)
                 return;
 
@@ -829,8 +828,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 		public void LoadHomePage()
 		{
-			var homeUrl = "";
-			homeUrl = AppCore.CurrentAppInfo.WebUrl;
+			var homeUrl = AppCore.CurrentAppInfo.WebUrl;
 			if (AppCore.IsMulti)
 			{
 				Tenant tenant = AppCore.TenantDB.CurrentTenant;
@@ -1172,7 +1170,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			mUploadMessage = filePathCallback;
 
-			var acceptTypes = fileChooserParams.GetAcceptTypes();
 			Intent intent = fileChooserParams.CreateIntent();
 			Intent chooserIntent = Intent.CreateChooser(intent, "File Chooser");
 			try
@@ -1235,7 +1232,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			hideSplash();
 			loadingSpinner.Visibility = ViewStates.Gone;
 
-			_pageTitle = ((WebView)args.WebView).Title;
+			_pageTitle = args.WebView.Title;
 			_pageURL = args.Url;
 
 			if (_saveWithWebviewTitle)
@@ -1549,8 +1546,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
                     searchView.Visibility = ViewStates.Gone;
                     menuSearchWidget.SetVisible(false);
                 }
-
-                var q = searchView.Query;
 
                 searchView.QueryTextSubmit += SearchView_QueryTextSubmit;
             }

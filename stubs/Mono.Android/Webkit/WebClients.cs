@@ -49,7 +49,6 @@ namespace Android.Webkit
 		{
 			readonly string[] acceptTypes;
 			public FileChooserParams (params string[] acceptTypes) { this.acceptTypes = acceptTypes.Length == 0 ? new [] { "" } : acceptTypes; }
-			public string[] GetAcceptTypes () => acceptTypes;
 
 			public Intent CreateIntent ()
 			{
