@@ -363,7 +363,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			if (connReceiver != null) {
 				bool isOnline = false;
-				NetworkInfo ni = ((ConnectivityManager) GetSystemService ("connectivity")).ActiveNetworkInfo;
+				NetworkInfo ni = ((ConnectivityManager) GetSystemService (ConnectivityService)).ActiveNetworkInfo;
 				if (ni != null) {
 					isOnline = ni.IsConnectedOrConnecting;
 				}
@@ -632,7 +632,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
             var count = db.GetNewLogCount();
             
-            if ((int)Build.VERSION.SdkInt < 19)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
                 footerView.LoadUrl($"javascript:showCounter('{count}')");
             else
                 footerView.EvaluateJavascript($"showCounter('{count}')", null);
@@ -895,10 +895,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			htmlView.Settings.DomStorageEnabled = true;
 			htmlView.Settings.SetAppCacheEnabled(true); //needed for application manifests
-			htmlView.Settings.SetAppCachePath(GetDir("js_appcache", 0).AbsolutePath); //ditto
+			htmlView.Settings.SetAppCachePath(GetDir("js_appcache", FileCreationMode.Private).AbsolutePath); //ditto
 			htmlView.Settings.DatabaseEnabled = true;
-			if ((int)global::Android.OS.Build.VERSION.SdkInt < 19)
-				htmlView.Settings.DatabasePath = GetDir ("webdb", 0).AbsolutePath;
+			if (global::Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
+				htmlView.Settings.DatabasePath = GetDir ("webdb", FileCreationMode.Private).AbsolutePath;
 
 			FrameLayout videoLayout = FindViewById<FrameLayout>(Resource.Id.frameMain);
 			chromeClient = new DelegatingWebChromeClient(videoLayout);
@@ -910,7 +910,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			chromeClient.ProgressChanged += ProgressChanged;
 
 			htmlView.Settings.SetGeolocationEnabled (true);
-			htmlView.Settings.SetGeolocationDatabasePath (GetDir ("geolocation", 0).AbsolutePath);
+			htmlView.Settings.SetGeolocationDatabasePath (GetDir ("geolocation", FileCreationMode.Private).AbsolutePath);
 			chromeClient.GeolocationPermissionsShowPrompt = ShowGeolocationPrompt;
 			chromeClient.GeolocationPermissionsHidePrompt = HideGeolocationPrompt;
 
