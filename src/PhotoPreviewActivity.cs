@@ -76,8 +76,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			SupportActionBar.SetDisplayHomeAsUpEnabled (true);
 			SupportActionBar.Title = "";
 
-			var btnSend = FindViewById<Button> (Resource.Id.sendimg);
-
 			btnCam.Click += OpenCamera;
 			btnGal.Click += OpenGallery;
 
@@ -103,8 +101,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 				else if (item != null && item.ItemId == Resource.Id.shareimg)
 					ShareThis (null, null);
 			} else if (item != null && (item.ItemId == Resource.Id.sendimg || item.ItemId == Resource.Id.shareimg)) {
-				 Toast t = Toast.MakeText (this, "Please select an image", ToastLength.Short);
-                     t.Show ();
+				Toast.MakeText (this, "Please select an image", ToastLength.Short).Show ();
 			}
 			return base.OnOptionsItemSelected (item);
 		}
