@@ -65,8 +65,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		private int ConvertPixelsToDp (float pixelValue)
 		{
 			// Truncates toward zero, so e.g. 161px at density 2.0 gives 80dp and is not hidden.
-			int dp = (int)((pixelValue) / Resources.DisplayMetrics.Density);
-			return dp;
+			return (int)(pixelValue / Resources.DisplayMetrics.Density);
 		}
 	}
 }
