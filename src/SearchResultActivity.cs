@@ -98,7 +98,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                 _activity.Finish();
                 return true;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 return false;
             }
