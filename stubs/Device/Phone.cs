@@ -30,7 +30,7 @@ namespace StandIn.Device
 		/// Starts the launcher activity and waits until the phone is idle; returns the lines shown.
 		public List<string> Start () => Capture (() => Platform.Launch ());
 
-		/// Runs one command (DESIGN §5) on the UI thread, waits until the phone is idle and returns the lines shown meanwhile.
+		/// Runs one command on the UI thread, waits until the phone is idle and returns the lines shown meanwhile.
 		public List<string> Run (string command) => Capture (() => Execute (command.Trim ()));
 
 		List<string> Capture (Action action)
